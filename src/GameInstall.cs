@@ -70,7 +70,7 @@ sealed class GameInstall {
     string value = Full(Path.Combine(root, portable));
     // The trailing backslash on the prefix keeps a sibling folder from passing. For root
     // "D:\Dune", the path "D:\Dune2\x.exe" must not match.
-    if (!value.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+    if (!value.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
       throw new FormatException("Executable escapes the installation.");
     NoLinks(root, value);
     return value;
@@ -81,7 +81,7 @@ sealed class GameInstall {
     // filesystem links above the chosen folder (for example local mount points) are
     // outside the trust boundary and must not block ordinary installation detection.
     for (string item = value; item != null && (string.Equals(item, root, StringComparison.OrdinalIgnoreCase) ||
-                       item.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase));
+                       item.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
          item = Path.GetDirectoryName(item)) {
       // Components that do not exist are skipped, so a path that has not been created yet passes.
       // The root itself is checked last.
@@ -610,7 +610,7 @@ $records=@(Get-AppxPackage -PackageTypeFilter Main | Select-Object -First 512 | 
 
   private string Relative(string path) {
     if (path == null) return null;
-    string prefix = Root.TrimEnd('\\') + "\\";
+    string prefix = Root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     // Paths outside the root are replaced by a placeholder, so absolute paths never reach the
     // report through this method.
     return path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? path.Substring(prefix.Length) : "<outside-install>";

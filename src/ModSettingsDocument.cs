@@ -98,7 +98,7 @@ namespace BelvoTix
             full = System.IO.Path.GetFullPath(full);
             // Final guard: the resolved path must lie strictly below root. The folder itself does
             // not count.
-            if (!full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!full.StartsWith(root + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Settings path leaves the mod folder.");
             return full;
         }

@@ -31,6 +31,49 @@ namespace BelvoTix
         internal string Summary;
         internal bool HasFailures { get { return failed != 0; } }
 
+        /// <summary>
+        /// The update page: account and status lines, one grid row per request (mod, installed
+        /// version, Nexus version, state), Cancel and "Choose downloaded ZIP…". Without a list,
+        /// mod and file make a one-request queue. The queue starts once the form is shown.
+        /// </summary>
+        internal NexusForm(string root, Action refresh, NexusClient client, ModInfo mod, NexusFile file, IList<NexusUpdateRequest> queue)
+        {
+            this.root = root; this.refresh = refresh; this.client = client;
+            requests = queue ?? new[] { new NexusUpdateRequest { Mod = mod, File = file } };
+            Text = "Nexus mod updates"; BackColor = Color.FromArgb(8, 8, 13); ForeColor = Color.FromArgb(235, 236, 242);
+            hints = new ToolTip();
+            account = new Label { Dock = DockStyle.Fill, Text = "Checking the Nexus connection…", UseMnemonic = false, AccessibleName = "Nexus account" };
+            status = new Label { Dock = DockStyle.Fill, Text = "Preparing updates…", UseMnemonic = false, AutoEllipsis = true, ForeColor = Color.FromArgb(255, 224, 155), AccessibleName = "Update status" };
+            grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
+                RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false,
+                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BackgroundColor = Color.FromArgb(19, 17, 27), AccessibleName = "Requested mod updates" };
+            grid.DefaultCellStyle.BackColor = Color.FromArgb(19, 17, 27); grid.DefaultCellStyle.ForeColor = ForeColor;
+            foreach (string header in new[] { "MOD", "INSTALLED", "NEXUS", "STATE" }) grid.Columns.Add(header, header);
+            foreach (NexusUpdateRequest request in requests)
+                grid.Rows.Add(request.Mod.Name, request.Mod.Version, request.File == null ? "" : request.File.Version, "Waiting");
+            cancelButton = new LauncherButton(false) { Text = "Cancel", Dock = DockStyle.Fill };
+            chooseZip = new LauncherButton(false) { Text = "Choose downloaded ZIP…", Dock = DockStyle.Fill, Enabled = false };
+            hints.SetToolTip(cancelButton, "Stop after the current step. Completed updates are kept.");
+            hints.SetToolTip(chooseZip, "Pick the completed Nexus ZIP yourself if your browser saved it elsewhere.");
+            hints.SetToolTip(grid, "Each requested mod and the state of its update.");
+            TableLayoutPanel buttons = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1 };
+            buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 220));
+            buttons.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
+            buttons.Controls.Add(chooseZip, 1, 0); buttons.Controls.Add(cancelButton, 2, 0);
+            TableLayoutPanel layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, Padding = new Padding(12) };
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 30)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 52));
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 52));
+            layout.Controls.Add(account, 0, 0); layout.Controls.Add(status, 0, 1); layout.Controls.Add(grid, 0, 2); layout.Controls.Add(buttons, 0, 3);
+            Controls.Add(layout);
+            Shown += Start;
+            cancelButton.Click += Cancel;
+            chooseZip.Click += ChooseDownloadedZip;
+            FormClosing += Closing;
+            FormClosed += Closed;
+        }
+
         private void SetStatus(string message)
         {
             status.Text = message;

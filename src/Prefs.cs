@@ -16,6 +16,16 @@ namespace BelvoTix
         public WindowPlacement window;
         public List<Choice> mods = new List<Choice>();
     }
+    /// <summary>
+    /// The window's last normal bounds, the working area and DPI they were taken on, and whether
+    /// it was maximized; saved inside the profile.
+    /// </summary>
+    internal sealed class WindowPlacement
+    {
+        public int left, top, width, height, workLeft, workTop, dpi;
+        public string screen;
+        public bool maximized;
+    }
     internal static class Prefs
     {
         const int MaxChoices = 10000, MaxBytes = 4 << 20; static readonly StringComparer Names = StringComparer.OrdinalIgnoreCase;

@@ -1,0 +1,1 @@
+print("[LuaHello] Hello from a stand-in Lua mod")

@@ -1,0 +1,1 @@
+print("[NexusDemo] 1.0.0")
