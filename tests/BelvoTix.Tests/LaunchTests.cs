@@ -132,12 +132,13 @@ namespace BelvoTix.Tests
                 session.Cleanup();
                 string users = Path.Combine(f.Folder, "User");
                 string save = Path.Combine(users, "Saved", "Cloud", "PlayerClientStorage", "FLS_retail", "76561197960287930", "game.db");
-                Save.Create(save);
+                GameSave.Create(save);
                 Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam\ActiveProcess", "ActiveUser", 22202);
                 session.StartInfo.Arguments = "-UserDir=\"" + users + "\"";
                 EconomyRolls.Prepare(game, session.StartInfo);
                 Assert.Equal("1", session.StartInfo.EnvironmentVariables[EconomyRolls.ReadyKey]);
-                Assert.Equal(15, Save.Count(save, "SELECT COUNT(*) FROM vendor_quality_roll_state"));
+                Assert.Equal(15, GameSave.Stock(save).Count);
+                Assert.Contains("TradingPost_Vendor1 Item_Ingot_Steel 4", GameSave.Stock(save));
                 Assert.Equal(0, EconomyRolls.Refresh(save, new[] { "Item_Ammo_Rifle:3" }));
             }
         }

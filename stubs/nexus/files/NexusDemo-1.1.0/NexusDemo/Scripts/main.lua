@@ -1,0 +1,1 @@
+print("[NexusDemo] 1.1.0")
