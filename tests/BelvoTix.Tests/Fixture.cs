@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -103,5 +107,20 @@ namespace BelvoTix.Tests
                     result[file] = Convert.ToBase64String(sha.ComputeHash(File.ReadAllBytes(file)));
             return result;
         }
+    }
+
+    /// <summary>
+    /// Answers the launcher's requests from a table of paths, so the client's own HTTP code
+    /// runs without a network.
+    /// </summary>
+    internal sealed class Served : HttpMessageHandler
+    {
+        internal readonly Dictionary<string, Func<HttpResponseMessage>> Routes = new Dictionary<string, Func<HttpResponseMessage>>();
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            Func<HttpResponseMessage> route;
+            return Task.FromResult(Routes.TryGetValue(request.RequestUri.AbsolutePath, out route) ? route() : new HttpResponseMessage(HttpStatusCode.NotFound));
+        }
+        internal void Json(string path, string json) { Routes[path] = () => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) }; }
     }
 }

@@ -14,21 +14,6 @@ namespace BelvoTix.Tests
 {
     public class NexusTests
     {
-        /// <summary>
-        /// Answers the launcher's requests from a table of paths, so the client's own HTTP code
-        /// runs without a network.
-        /// </summary>
-        private sealed class Served : HttpMessageHandler
-        {
-            internal readonly Dictionary<string, Func<HttpResponseMessage>> Routes = new Dictionary<string, Func<HttpResponseMessage>>();
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
-            {
-                Func<HttpResponseMessage> route;
-                return Task.FromResult(Routes.TryGetValue(request.RequestUri.AbsolutePath, out route) ? route() : new HttpResponseMessage(HttpStatusCode.NotFound));
-            }
-            internal void Json(string path, string json) { Routes[path] = () => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) }; }
-        }
-
         private const string Key = "stand-in-premium-key-0001";
 
         private static Served Nexus(bool premium, byte[] zip)

@@ -58,17 +58,6 @@ namespace BelvoTix.Tests
             }
         }
 
-        private sealed class Served : HttpMessageHandler
-        {
-            internal readonly Dictionary<string, Func<HttpResponseMessage>> Routes = new Dictionary<string, Func<HttpResponseMessage>>();
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
-            {
-                Func<HttpResponseMessage> route;
-                return Task.FromResult(Routes.TryGetValue(request.RequestUri.AbsolutePath, out route) ? route() : new HttpResponseMessage(HttpStatusCode.NotFound));
-            }
-            internal void Json(string path, string json) { Routes[path] = () => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) }; }
-        }
-
         [Fact]
         public void TheUpdatePageRunsItsQueueWhenShownAndClosesWithASummary()
         {
