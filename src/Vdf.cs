@@ -14,8 +14,7 @@ namespace BelvoTix
         internal static Dictionary<string, object> Parse(string text)
         {
             int at = 0;
-            Dictionary<string, object> result = Section(text, ref at, false);
-            return result;
+            return Section(text, ref at, false);
         }
 
         internal static Dictionary<string, object> Section(Dictionary<string, object> map, string name)
