@@ -111,7 +111,7 @@ namespace BelvoTix.Tests
                 GameInstall game = f.MakeGame();
                 f.Write(Path.Combine(f.Launcher, "Runtime", "ue4ss", "UE4SS.dll"), "runtime");
                 foreach (string folder in new[] { "DRADATO_Framework", "DRADATO_Economy_Ammo" })
-                    CopyTree(Path.Combine(Fixture.Repository, "stubs", "mods", folder), Path.Combine(f.Mods, folder));
+                    ModFiles.ImportFolder(f.Launcher, Path.Combine(Fixture.Repository, "stubs", "mods", folder));
                 SortedDictionary<string, string> before = Fixture.Snapshot(f.Game);
                 IOException error = Assert.Throws<IOException>(() => RuntimeSession.Prepare(f.Launcher, game, Chosen(f), delegate { }));
                 Assert.StartsWith("Economy content:", error.Message);
@@ -126,7 +126,7 @@ namespace BelvoTix.Tests
             {
                 GameInstall game = f.MakeGame();
                 f.Write(Path.Combine(f.Launcher, "Runtime", "ue4ss", "UE4SS.dll"), "runtime");
-                CopyTree(Path.Combine(Fixture.Repository, "stubs", "mods", "DRADATO_Economy_Direct"), Path.Combine(f.Mods, "DRADATO_Economy_Direct"));
+                ModFiles.ImportFolder(f.Launcher, Path.Combine(Fixture.Repository, "stubs", "mods", "DRADATO_Economy_Direct"));
                 RuntimeSession session = RuntimeSession.Prepare(f.Launcher, game, Chosen(f), delegate { });
                 Assert.Equal("1", session.StartInfo.EnvironmentVariables[EconomyRolls.RequestKey]);
                 session.Cleanup();
@@ -171,13 +171,6 @@ namespace BelvoTix.Tests
                 Assert.Equal("closed", Core.LaunchError(new IOException("closed")));
                 Assert.Contains("(error 2)", Core.LaunchError(new System.ComponentModel.Win32Exception(2)));
             }
-        }
-
-        internal static void CopyTree(string source, string target)
-        {
-            Directory.CreateDirectory(target);
-            foreach (string file in Directory.GetFiles(source)) File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
-            foreach (string folder in Directory.GetDirectories(source)) CopyTree(folder, Path.Combine(target, Path.GetFileName(folder)));
         }
     }
 }
