@@ -12,6 +12,7 @@ game="$steam/steamapps/common/DuneAwakening"
 bash "$repo/stubs/build.sh" all >&2
 dotnet build -nologo -v q -c Release "$repo/src/BelvoTix.csproj" -o "$launcher" >&2
 cp "$repo/stubs/out/libbelvotix-winapi.so" "$launcher/"
+cp "$repo/stubs/BelvoTix.exe.config" "$launcher/"
 mkdir -p "$launcher/Runtime" "$game/DuneSandbox/Binaries/Win64"
 cp -r "$repo/stubs/Runtime/." "$launcher/Runtime/"
 [ -d "$launcher/Mods" ] || cp -r "$repo/stubs/mods" "$launcher/Mods"
@@ -56,7 +57,6 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; then
 fi
 pgrep -x steam >/dev/null || { nohup mono "$steam/steam.exe" > "$run/steam.log" 2>&1 & sleep 2; }
 
-export PATH="$repo/stubs/bin:$PATH" MONO_IOMAP=all LD_LIBRARY_PATH="$launcher" \
-  BELVOTIX_OPEN_LOG="$run/opened.log" BELVOTIX_CA="$run/cert/cert.pem"
+export MONO_IOMAP=all LD_LIBRARY_PATH="$launcher"
 cd "$launcher"
 exec mono BelvoTix.exe "$@"
