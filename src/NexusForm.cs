@@ -33,13 +33,13 @@ namespace BelvoTix
 
         /// <summary>
         /// The update page: account and status lines, one grid row per request (mod, installed
-        /// version, Nexus version, state), Cancel and "Choose downloaded ZIP…". Without a list,
-        /// mod and file make a one-request queue. The queue starts once the form is shown.
+        /// version, Nexus version, state), Cancel and "Choose downloaded ZIP…". The queue starts
+        /// once the form is shown.
         /// </summary>
         internal NexusForm(string root, Action refresh, NexusClient client, ModInfo mod, NexusFile file, IList<NexusUpdateRequest> queue)
         {
             this.root = root; this.refresh = refresh; this.client = client;
-            requests = queue ?? new[] { new NexusUpdateRequest { Mod = mod, File = file } };
+            requests = queue;
             Text = "Nexus mod updates"; BackColor = Color.FromArgb(8, 8, 13); ForeColor = Color.FromArgb(235, 236, 242);
             hints = new ToolTip();
             account = new Label { Dock = DockStyle.Fill, Text = "Checking the Nexus connection…", UseMnemonic = false, AccessibleName = "Nexus account" };

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -96,6 +97,48 @@ namespace BelvoTix.Tests
                 Assert.Equal(1, AuthorValidation.Run(new[] { "--validate", f.Mods, "--game-build", "27097626", "--report", report }));
                 Assert.Contains("missing.dep", File.ReadAllText(report));
                 Assert.Equal(2, AuthorValidation.Run(new[] { "--validate", f.Mods, "--report", Path.Combine(f.Mods, "inside.json") }));
+            }
+        }
+
+        [Fact]
+        public void AutoSortPutsADependencyFirstKeepsTheRestInOrderAndRefusesACycle()
+        {
+            using (Fixture f = new Fixture())
+            {
+                f.Mod(f.Mods, "A_User", "Scripts/main.lua", null, "mod.json", Fixture.Manifest("user", "1.0.0", ",\"requires\":[{\"id\":\"lib\"}]"));
+                f.Mod(f.Mods, "B_Free", "Scripts/main.lua", null, "mod.json", Fixture.Manifest("free", "1.0.0"));
+                f.Mod(f.Mods, "C_Lib", "Scripts/main.lua", null, "mod.json", Fixture.Manifest("lib", "1.0.0"));
+                List<ModInfo> mods = ModCatalog.Scan(f.Mods);
+                foreach (ModInfo mod in mods) mod.Enabled = true;
+                Assert.Equal(new[] { "B_Free", "C_Lib", "A_User" }, ModCatalog.Sort(mods).Select(m => m.FolderName));
+                f.Write(Path.Combine(f.Mods, "C_Lib", "mod.json"), Fixture.Manifest("lib", "1.0.0", ",\"loadAfter\":[\"user\"]"));
+                mods = ModCatalog.Scan(f.Mods);
+                foreach (ModInfo mod in mods) mod.Enabled = true;
+                Assert.Throws<InvalidOperationException>(() => ModCatalog.Sort(mods));
+            }
+        }
+
+        [Fact]
+        public void TheCompatibilityReportHoldsTheInstallationModsAndSessionWithoutAbsolutePaths()
+        {
+            using (Fixture f = new Fixture())
+            {
+                GameInstall game = f.MakeGame();
+                f.Mod(f.Mods, "LuaMod", "Scripts/main.lua", null, "mod.json", Fixture.Manifest("lua.mod", "1.2.0"));
+                List<ModInfo> mods = ModCatalog.Scan(f.Mods);
+                mods[0].Enabled = true;
+                BetaSession session = new BetaSession { withoutMods = false, requestedMods = 1, launchRoute = "direct-shipping", gameExitCode = 3 };
+                session.Fail(new IOException("The game closed during startup"));
+                string report = BetaReport.Save(Path.Combine(f.Folder, "compatibility.json"), game, mods, session);
+                string text = File.ReadAllText(report);
+                var data = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(text);
+                Assert.Equal("steam", ((Dictionary<string, object>)data["installation"])["store"]);
+                Assert.Equal("lua.mod", ((Dictionary<string, object>)((object[])data["selectedMods"])[0])["id"]);
+                var saved = (Dictionary<string, object>)data["session"];
+                Assert.Equal("failed", saved["outcome"]);
+                Assert.Equal("direct-shipping", saved["launchRoute"]);
+                Assert.Equal(3, saved["gameExitCode"]);
+                Assert.DoesNotContain(f.Folder, text.Replace("\\/", "/"));
             }
         }
     }

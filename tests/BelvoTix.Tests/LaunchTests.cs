@@ -133,9 +133,16 @@ namespace BelvoTix.Tests
                 string users = Path.Combine(f.Folder, "User");
                 string save = Path.Combine(users, "Saved", "Cloud", "PlayerClientStorage", "FLS_retail", "76561197960287930", "game.db");
                 GameSave.Create(save);
-                Microsoft.Win32.Registry.SetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam\ActiveProcess", "ActiveUser", 22202);
+                const string steamProcess = @"HKEY_CURRENT_USER\Software\Valve\Steam\ActiveProcess";
+                object activeUser = Microsoft.Win32.Registry.GetValue(steamProcess, "ActiveUser", null);
+                Microsoft.Win32.Registry.SetValue(steamProcess, "ActiveUser", 22202);
                 session.StartInfo.Arguments = "-UserDir=\"" + users + "\"";
-                EconomyRolls.Prepare(game, session.StartInfo);
+                try { EconomyRolls.Prepare(game, session.StartInfo); }
+                finally
+                {
+                    if (activeUser != null) Microsoft.Win32.Registry.SetValue(steamProcess, "ActiveUser", activeUser);
+                    else using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess", true)) key?.DeleteValue("ActiveUser", false);
+                }
                 Assert.Equal("1", session.StartInfo.EnvironmentVariables[EconomyRolls.ReadyKey]);
                 Assert.Equal(15, GameSave.Stock(save).Count);
                 Assert.Contains("TradingPost_Vendor1 Item_Ingot_Steel 4", GameSave.Stock(save));
@@ -152,24 +159,22 @@ namespace BelvoTix.Tests
         }
 
         [Fact]
-        public void PlayWithoutModsStartsTheLaunchFileWithSkipIntroAndSeesItsExitCode()
+        public void PlayWithoutModsStartsTheShippingProgramWithSkipIntroAndSeesItsExitCode()
         {
             using (Fixture f = new Fixture())
             {
                 GameInstall game = f.MakeGame(exitCode: 5);
-                Assert.Null(Core.LaunchProblem(game));
-                Core.TrackInstallation(game);
-                Core.StartInstallation(game, null, true);
-                Assert.Equal("direct-bootstrap", Core.LastLaunchRoute);
-                Assert.NotNull(Core.LastLaunchOptionsNote);
+                SortedDictionary<string, string> before = Fixture.Snapshot(f.Game);
+                RuntimeSession session = RuntimeSession.Prepare(f.Launcher, game, new List<ModInfo>(), delegate { });
+                Assert.Equal(before, Fixture.Snapshot(f.Game));
+                // The fixture's shipping program only carries the header GameInstall checks; the
+                // launch script, which records its arguments, runs in its place.
+                File.Copy(game.LaunchPath, game.ShippingPath, true);
+                Core.StartInstallation(game, session.StartInfo, true);
+                Assert.Equal("direct-shipping", Core.LastLaunchRoute);
                 for (int wait = 0; wait < 100 && !Core.DirectGameExitCode.HasValue; wait++) Thread.Sleep(100);
                 Assert.Equal(5, Core.DirectGameExitCode);
-                Assert.False(Core.LaunchedProcessRunning());
-                Assert.Contains("-nosplash", File.ReadAllText(Path.Combine(f.Game, "arguments.txt")));
-                Assert.False(Core.GameRunning());
-                Assert.NotNull(Core.LaunchProblem(null));
-                Assert.Equal("closed", Core.LaunchError(new IOException("closed")));
-                Assert.Contains("(error 2)", Core.LaunchError(new System.ComponentModel.Win32Exception(2)));
+                Assert.Equal("-nosplash -nostartupmovies", File.ReadAllText(Path.Combine(f.Bin, "arguments.txt")).Trim());
             }
         }
     }

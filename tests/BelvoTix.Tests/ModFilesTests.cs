@@ -100,7 +100,7 @@ namespace BelvoTix.Tests
         }
 
         [Fact]
-        public void ANexusZipInstallsOnlyTheExpectedModAndVersion()
+        public void ANexusZipOfAnotherModOrVersionIsRefused()
         {
             using (Fixture f = new Fixture())
             {
@@ -112,9 +112,7 @@ namespace BelvoTix.Tests
                 Assert.Equal("1.0", File.ReadAllText(Path.Combine(f.Mods, "Demo", "Scripts", "main.lua")));
                 string right = f.Zip("right.zip", "Scripts/main.lua", "1.1", "mod.json", Fixture.Manifest("demo", "1.1.0"));
                 Assert.Throws<NexusException>(() => ModFiles.ImportNexusZip(f.Launcher, right, installed, "1.2.0", receipt));
-                ModFiles.ImportNexusZip(f.Launcher, right, installed, "1.1.0", receipt);
-                Assert.Equal("1.1.0", ModCatalog.Scan(f.Mods).Single().Version);
-                Assert.Contains("\"fileId\":1002", File.ReadAllText(Path.Combine(f.Launcher, "State", "nexus", "receipts", "Demo.json")));
+                Assert.Equal("1.0", File.ReadAllText(Path.Combine(f.Mods, "Demo", "Scripts", "main.lua")));
             }
         }
     }

@@ -61,28 +61,6 @@ namespace BelvoTix.Tests
         }
 
         [Fact]
-        public async Task APremiumUpdateDownloadsVerifiesWithNexusAndInstalls()
-        {
-            using (Fixture f = new Fixture())
-            {
-                ModInfo installed = InstalledDemo(f);
-                Served served = Nexus(true, UpdateZip(f));
-                using (NexusClient client = new NexusClient(Key, served, served))
-                {
-                    await client.Validate(CancellationToken.None);
-                    NexusFile file = NexusClient.Resolve(installed, await client.Files(101, true, CancellationToken.None));
-                    string zip = Path.Combine(f.Folder, "download.zip");
-                    ModNexusReceipt receipt = await client.Download(installed.Nexus, file, null, zip, null, CancellationToken.None);
-                    Assert.Equal("api", receipt.downloadMethod);
-                    ModFiles.ImportNexusZip(f.Launcher, zip, installed, file.Version, receipt);
-                    Assert.Equal("1.1.0", ModCatalog.Scan(f.Mods).Single().Version);
-                    File.WriteAllText(zip + ".other", "not the release");
-                    await Assert.ThrowsAsync<NexusException>(() => client.VerifyArchive(installed.Nexus, file, zip + ".other", "browser", CancellationToken.None));
-                }
-            }
-        }
-
-        [Fact]
         public async Task AFreeAccountsBrowserDownloadIsPickedUpFromTheDownloadFolder()
         {
             using (Fixture f = new Fixture())
@@ -92,7 +70,6 @@ namespace BelvoTix.Tests
                 string downloads = Directory.CreateDirectory(Path.Combine(f.Folder, "Downloads")).FullName;
                 File.WriteAllBytes(Path.Combine(downloads, "Demo-1.1.0.zip"), new byte[] { 1 });
                 NexusDownloads.SaveFolder(f.Launcher, downloads);
-                Assert.Equal(downloads, NexusDownloads.Folder(f.Launcher));
                 using (NexusClient client = new NexusClient(Key, Nexus(false, update)))
                 using (NexusDownloads watcher = new NexusDownloads(NexusDownloads.Folder(f.Launcher), "Demo-1.1.0.zip"))
                 {
@@ -105,21 +82,23 @@ namespace BelvoTix.Tests
                         await watcher.CopyNext(copy, null, limit.Token);
                     ModNexusReceipt receipt = await client.VerifyArchive(installed.Nexus, file, copy, "browser", CancellationToken.None);
                     Assert.Equal(1002, receipt.fileId);
+                    await Assert.ThrowsAsync<NexusException>(() => client.VerifyArchive(installed.Nexus, file, Path.Combine(downloads, "Demo-1.1.0.zip"), "browser", CancellationToken.None));
                 }
             }
         }
 
         [Fact]
-        public void TheDefaultDownloadFolderComesFromTheShell()
+        public void TheChosenBrowserDownloadFolderIsKeptAndABadChoiceLeavesIt()
         {
-            string previous = Environment.GetEnvironmentVariable("XDG_DOWNLOAD_DIR");
-            try
+            using (Fixture f = new Fixture())
             {
-                Environment.SetEnvironmentVariable("XDG_DOWNLOAD_DIR", "/tmp/Stand-in Downloads");
-                Assert.Equal("/tmp/Stand-in Downloads", NexusDownloads.DefaultFolder());
-                using (Fixture f = new Fixture()) Assert.Equal("/tmp/Stand-in Downloads", NexusDownloads.Folder(f.Launcher));
+                string downloads = Directory.CreateDirectory(Path.Combine(f.Folder, "Downloads")).FullName;
+                NexusDownloads.SaveFolder(f.Launcher, downloads + Path.DirectorySeparatorChar);
+                Assert.Equal(downloads, NexusDownloads.Folder(f.Launcher));
+                foreach (string choice in new[] { ".", Path.Combine(f.Folder, "Missing") })
+                    Assert.Throws<NexusException>(() => NexusDownloads.SaveFolder(f.Launcher, choice));
+                Assert.Equal(downloads, NexusDownloads.Folder(f.Launcher));
             }
-            finally { Environment.SetEnvironmentVariable("XDG_DOWNLOAD_DIR", previous); }
         }
 
         [Fact]

@@ -80,7 +80,7 @@ namespace BelvoTix.Tests
                     "{\"files\":[{\"file_id\":1002,\"category_id\":1,\"version\":\"1.1.0\",\"file_name\":\"Demo-1.1.0.zip\"}],\"file_updates\":[{\"old_file_id\":1001,\"new_file_id\":1002}]}")));
                 int refreshed = 0;
                 bool closed = false;
-                using (NexusForm form = new NexusForm(f.Launcher, delegate { refreshed++; }, client, installed, file, null))
+                using (NexusForm form = new NexusForm(f.Launcher, delegate { refreshed++; }, client, null, null, new[] { new NexusUpdateRequest { Mod = installed, File = file } }))
                 {
                     form.FormClosed += delegate { closed = true; };
                     form.Show();
@@ -90,6 +90,7 @@ namespace BelvoTix.Tests
                 }
                 Assert.Equal(1, refreshed);
                 Assert.Equal("1.1.0", ModCatalog.Scan(f.Mods).Single().Version);
+                Assert.Contains("\"fileId\":1002", File.ReadAllText(Path.Combine(f.Launcher, "State", "nexus", "receipts", "Demo.json")));
             }
         }
     }
