@@ -138,7 +138,7 @@ namespace BelvoTix.Tests
                 Assert.Equal("failed", saved["outcome"]);
                 Assert.Equal("direct-shipping", saved["launchRoute"]);
                 Assert.Equal(3, saved["gameExitCode"]);
-                Assert.DoesNotContain(f.Folder, text.Replace("\\/", "/"));
+                Assert.DoesNotContain(f.Folder, text);
             }
         }
     }

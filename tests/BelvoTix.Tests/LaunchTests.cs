@@ -133,15 +133,13 @@ namespace BelvoTix.Tests
                 string users = Path.Combine(f.Folder, "User");
                 string save = Path.Combine(users, "Saved", "Cloud", "PlayerClientStorage", "FLS_retail", "76561197960287930", "game.db");
                 GameSave.Create(save);
-                const string steamProcess = @"HKEY_CURRENT_USER\Software\Valve\Steam\ActiveProcess";
-                object activeUser = Microsoft.Win32.Registry.GetValue(steamProcess, "ActiveUser", null);
-                Microsoft.Win32.Registry.SetValue(steamProcess, "ActiveUser", 22202);
                 session.StartInfo.Arguments = "-UserDir=\"" + users + "\"";
-                try { EconomyRolls.Prepare(game, session.StartInfo); }
-                finally
+                using (Microsoft.Win32.RegistryKey steam = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam\ActiveProcess"))
                 {
-                    if (activeUser != null) Microsoft.Win32.Registry.SetValue(steamProcess, "ActiveUser", activeUser);
-                    else using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam\ActiveProcess", true)) key?.DeleteValue("ActiveUser", false);
+                    object activeUser = steam.GetValue("ActiveUser");
+                    steam.SetValue("ActiveUser", 22202);
+                    try { EconomyRolls.Prepare(game, session.StartInfo); }
+                    finally { if (activeUser != null) steam.SetValue("ActiveUser", activeUser); else steam.DeleteValue("ActiveUser", false); }
                 }
                 Assert.Equal("1", session.StartInfo.EnvironmentVariables[EconomyRolls.ReadyKey]);
                 Assert.Equal(15, GameSave.Stock(save).Count);
