@@ -46,7 +46,7 @@ hosts="api.nexusmods.com files.nexus-cdn.com www.nexusmods.com www.launcher-make
 grep -q "belvotix stand-ins" /etc/hosts || echo "127.0.0.1 $hosts # belvotix stand-ins" >> /etc/hosts
 if [ ! -f "$run/cert/cert.pem" ]; then
   mkdir -p "$run/cert"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=BelvoTix stand-ins" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=BelvoTix stand-ins $(date +%Y%m%d%H%M%S%N)" \
     -addext "subjectAltName=$(echo $hosts | sed 's/\([^ ]*\)/DNS:\1/g; s/ /,/g')" \
     -addext "basicConstraints=critical,CA:TRUE" \
     -keyout "$run/cert/key.pem" -out "$run/cert/cert.pem" 2>/dev/null
