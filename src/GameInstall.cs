@@ -488,8 +488,9 @@ sealed class GameInstall {
     foreach (RegisteredApp item in package.Apps) if (!string.IsNullOrEmpty(item.Id) && SafeToken(item.Id, 128) == item.Id &&
       (string.IsNullOrEmpty(game.ExecutableId) ? DuneName(item.DisplayName) : item.Id == game.ExecutableId)) apps.Add(item);
     // Exactly one matching app is required. Zero or several matches leave the game unregistered.
-    // Capabilities is rerun so CanLaunch reflects the new AUMID.
-    if (apps.Count == 1) { game.Registered = true; game.Aumid = package.Family + "!" + apps[0].Id; game.Capabilities(); }
+    // The new AUMID makes the game launchable, as in Capabilities; the other capabilities and
+    // issues from the inspection stay as they are.
+    if (apps.Count == 1) { game.Registered = true; game.Aumid = package.Family + "!" + apps[0].Id; game.CanLaunch = true; }
   }
 
   internal static GameInstall InspectRegistered(PackageRegistration package) {

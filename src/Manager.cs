@@ -174,7 +174,7 @@ namespace BelvoTix {
                 if (stream != null) {
                     // Copies the image so the resource stream can be closed. An image loaded from
                     // a stream needs that stream kept open.
-                    logo.Image = new Bitmap(Image.FromStream(stream));
+                    using (Image source = Image.FromStream(stream)) logo.Image = new Bitmap(source);
                     using (Bitmap icon = new Bitmap(logo.Image, 64, 32)) {
                         Icon = Icon.FromHandle(icon.GetHicon());
                     }
@@ -997,7 +997,8 @@ namespace BelvoTix {
                         : "Keep the launcher open until the game closes so it can restore your files. You can minimize it.", false);
                     return;
                 }
-                if (preferencesReady && !SavePreferences()) e.Cancel = true;
+                // A failed save keeps the window open once to show why; the next close skips it.
+                if (preferencesReady && !SavePreferences()) { e.Cancel = true; preferencesReady = false; }
             };
             FormClosed += delegate {
                 if (updateCancellation != null) updateCancellation.Cancel();

@@ -316,7 +316,9 @@ namespace BelvoTix
                 {
                     if (pending.ContainsKey(annotation.Groups[1].Value))
                         throw new FormatException("Repeated settings annotation.");
-                    pending.Add(annotation.Groups[1].Value, annotation.Groups[2].Value);
+                    // "@choices Low, Medium, High" gives the list Field expects, as in JSON.
+                    pending.Add(annotation.Groups[1].Value, annotation.Groups[1].Value == "choices"
+                        ? (object)annotation.Groups[2].Value.Split(',').Select(x => x.Trim()).ToArray() : annotation.Groups[2].Value);
                     continue;
                 }
                 // Blank and comment lines keep pending annotations, so notes may sit between them
@@ -524,6 +526,9 @@ namespace BelvoTix
                         // on the next load.
                         if (representation.IndexOfAny(new[] { ';', '#', '"', '\'' }) >= 0)
                             throw new FormatException("INI text cannot contain comment or quote characters: " + field.Label);
+                        // Unquoted, outer spaces would be read back as part of the prefix or suffix.
+                        if (field.Quote == 0 && representation.Trim() != representation)
+                            throw new FormatException("Unquoted INI text cannot start or end with spaces: " + field.Label);
                         if (field.Quote != 0) representation = field.Quote + representation + field.Quote;
                     }
                     updated[field.Line] = field.Prefix + representation + field.Suffix;

@@ -71,8 +71,8 @@ namespace BelvoTix
             string path = Path.GetFullPath(folder); NexusAccountStore.Plain(path);
             if (!Directory.Exists(path)) throw new NexusException("The browser download folder is unavailable. Choose Download folder in Nexus mods.");
             // The trailing separator is dropped so saved and watched paths take one form, e.g.
-            // "D:\Dl\" becomes "D:\Dl".
-            return path.TrimEnd(Path.DirectorySeparatorChar);
+            // "D:\Dl\" becomes "D:\Dl"; a drive root such as "D:\" keeps it.
+            return path == Path.GetPathRoot(path) ? path : path.TrimEnd(Path.DirectorySeparatorChar);
         }
         internal static void SaveFolder(string root, string folder)
         {
@@ -221,6 +221,9 @@ namespace BelvoTix
                     {
                         using (source)
                         {
+                            // A browser's empty placeholder under the final name is passed over
+                            // until the download fills it; a ZIP picked by hand is not waited for.
+                            if (source.Length == 0 && !queuedFile.Value) continue;
                             // A NexusException here ends the call instead of moving on to another
                             // candidate.
                             if (!SupportedLength(source.Length)) throw new NexusException("The downloaded Nexus ZIP is empty or exceeds the supported size.");

@@ -131,9 +131,8 @@ namespace BelvoTix
             finally
             {
                 working = false; cancellation.Dispose(); cancellation = null;
-                // Being set here, closeWhenDone makes the form close after every run, whether
-                // finished, failed or canceled.
-                closeWhenDone = true;
+                // The form stays open with the summary and the row states unless closing was
+                // asked for while working; Cancel then closes it.
                 SetStatus(Summary);
                 cancelButton.Enabled = true; if (closeWhenDone) Close();
             }
@@ -239,7 +238,7 @@ namespace BelvoTix
         }
         private void Cancel(object sender, EventArgs e)
         {
-            // While working, Cancel only requests cancellation; RunQueue closes the form as it
+            // While working, Cancel only requests cancellation; RunQueue shows the summary as it
             // unwinds.
             if (working) cancellation.Cancel(); else Close();
         }

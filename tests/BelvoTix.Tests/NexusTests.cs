@@ -76,10 +76,17 @@ namespace BelvoTix.Tests
                     await client.Validate(CancellationToken.None);
                     NexusFile file = NexusClient.Resolve(installed, await client.Files(101, true, CancellationToken.None));
                     await Assert.ThrowsAsync<NexusException>(() => client.Download(installed.Nexus, file, null, Path.Combine(f.Folder, "x.zip"), null, CancellationToken.None));
-                    File.WriteAllBytes(Path.Combine(downloads, "Demo-1.1.0 (1).zip"), update);
+                    // The browser's empty placeholder under the final name sits for longer than the
+                    // settle second before the download fills it.
+                    File.WriteAllBytes(Path.Combine(downloads, "Demo-1.1.0 (1).zip"), new byte[0]);
                     string copy = Path.Combine(f.Folder, "copy.zip");
                     using (CancellationTokenSource limit = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
-                        await watcher.CopyNext(copy, null, limit.Token);
+                    {
+                        Task copied = watcher.CopyNext(copy, null, limit.Token);
+                        await Task.Delay(3000);
+                        File.WriteAllBytes(Path.Combine(downloads, "Demo-1.1.0 (1).zip"), update);
+                        await copied;
+                    }
                     ModNexusReceipt receipt = await client.VerifyArchive(installed.Nexus, file, copy, "browser", CancellationToken.None);
                     Assert.Equal(1002, receipt.fileId);
                     await Assert.ThrowsAsync<NexusException>(() => client.VerifyArchive(installed.Nexus, file, Path.Combine(downloads, "Demo-1.1.0.zip"), "browser", CancellationToken.None));

@@ -55,11 +55,26 @@ namespace BelvoTix.Tests
                 Profile saved = Prefs.Read(Path.Combine(f.Launcher, "State", "profile.json"));
                 Assert.NotNull(saved.window);
                 Assert.Equal(new[] { "Broken", "LuaMod", "Tuned" }, saved.mods.Select(c => c.folder));
+                // A profile that can be read but not replaced keeps the window open once, with the
+                // reason, and the next close goes through.
+                File.Delete(Path.Combine(f.Launcher, "State", "profile.json.bak"));
+                Directory.CreateDirectory(Path.Combine(f.Launcher, "State", "profile.json.bak"));
+                using (Manager manager = new Manager(f.Launcher))
+                {
+                    manager.Show();
+                    DataGridView grid = Find<DataGridView>(manager);
+                    Pump(() => grid.Enabled && grid.Rows.Count == 3);
+                    manager.Close();
+                    Assert.True(manager.Visible);
+                    Assert.NotNull(Find<Label>(manager, l => l.Text.StartsWith("Could not save your launcher choices")));
+                    manager.Close();
+                    Assert.True(manager.IsDisposed);
+                }
             }
         }
 
         [Fact]
-        public void TheUpdatePageRunsItsQueueWhenShownAndClosesWithASummary()
+        public void TheUpdatePageRunsItsQueueWhenShownAndKeepsItsSummaryUntilClosed()
         {
             using (Fixture f = new Fixture())
             {
@@ -84,9 +99,13 @@ namespace BelvoTix.Tests
                 {
                     form.FormClosed += delegate { closed = true; };
                     form.Show();
-                    Pump(() => closed);
+                    Pump(() => form.Summary != null && Find<Button>(form, b => b.Text == "Cancel").Enabled);
                     Assert.False(form.HasFailures);
                     Assert.StartsWith("1 mod update(s) installed.", form.Summary);
+                    Assert.False(closed);
+                    Assert.Equal("Up to Date", Find<DataGridView>(form).Rows[0].Cells[3].Value);
+                    Find<Button>(form, b => b.Text == "Cancel").PerformClick();
+                    Assert.True(closed);
                 }
                 Assert.Equal(1, refreshed);
                 Assert.Equal("1.1.0", ModCatalog.Scan(f.Mods).Single().Version);
