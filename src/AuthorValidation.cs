@@ -81,15 +81,15 @@ namespace BelvoTix {
                     options.Add(args[i], args[i + 1]);
                 }
                 if (!options.ContainsKey("--report")) throw new ArgumentException("--report is required for command-line validation.");
-                var report_path = Path.GetFullPath(options["--report"]);
+                var reportPath = Path.GetFullPath(options["--report"]);
                 if (!options.ContainsKey("--validate")) throw new ArgumentException("--validate must name the directory containing the mod folders.");
                 if (options.ContainsKey("--game") && options.ContainsKey("--game-build")) throw new ArgumentException("Choose --game or --game-build, not both.");
-                var mods_path = modsRoot = Path.GetFullPath(options["--validate"]);
-                if (!Directory.Exists(mods_path)) throw new ArgumentException("The Mods directory does not exist.");
-                CheckReport(report_path, mods_path);
+                modsRoot = Path.GetFullPath(options["--validate"]);
+                if (!Directory.Exists(modsRoot)) throw new ArgumentException("The Mods directory does not exist.");
+                CheckReport(reportPath, modsRoot);
                 // The report path is recorded only after it passes CheckReport, so errors before
                 // this point exit with 2 and write no report.
-                report = report_path;
+                report = reportPath;
                 GameInstall game = null;
                 string buildPin = null;
                 if (options.ContainsKey("--game-build")) {
@@ -112,11 +112,11 @@ namespace BelvoTix {
                     // Cleared first, so if the report lies inside the game folder the failure
                     // report is not written there either.
                     report = null;
-                    CheckReport(report_path, game.Root);
-                    report = report_path;
+                    CheckReport(reportPath, game.Root);
+                    report = reportPath;
                 }
                 string runtimeVersion = RuntimeVersion(AppDomain.CurrentDomain.BaseDirectory);
-                var mods = ModCatalog.Scan(mods_path);
+                var mods = ModCatalog.Scan(modsRoot);
                 // Every scanned mod is enabled so the whole folder is validated, whatever its
                 // saved state.
                 foreach (var mod in mods) mod.Enabled = true;
@@ -135,14 +135,14 @@ namespace BelvoTix {
                     gameBuild = buildPin,
                     validationScope = options.ContainsKey("--game-build") ? "Package metadata against a supplied Steam build; no game installation was inspected." : "Package metadata and installation inspection; runtime compatibility is not established.",
                     runtimeVersion,
-                    modsPath = mods_path,
+                    modsPath = modsRoot,
                     installation = game == null ? null : new JavaScriptSerializer().DeserializeObject(game.Report(false)),
                     loadOrder = mods.Select(m => new { id = m.Id, folder = m.FolderName, version = m.Version, type = m.Type }).ToArray(),
                     errors = errors.ToArray(),
                     authorNotices = mods.SelectMany(m => m.Notices.Select(n => new { modId = m.Id, message = n })).ToArray(),
                     warnings = evaluation.BuildWarnings.Select(w => new { code = w.Code, modId = w.ModId, modName = w.ModName, store = w.Store, versionKind = w.VersionKind, installedBuild = w.InstalledBuild, supportedBuilds = w.SupportedBuilds, message = w.Message }).ToArray()
                 };
-                WriteReport(report, mods_path, result);
+                WriteReport(report, modsRoot, result);
                 return errors.Count == 0 ? 0 : 1;
             } catch (Exception error) {
                 if (report != null) {

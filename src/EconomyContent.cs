@@ -309,7 +309,7 @@ namespace BelvoTix
                     layout.window == "DuneSandbox/Content/Dune/GUI/Widgets/Menus/Gameplay/Trading/W_VendingMachineWindow",
                     "an asset path changed.");
             Require(layout.patches != null && layout.patches.Length <= 256, "the patch count is invalid.");
-            byte[] source = loaded["v.uexp"]; byte[] salesSource = loaded["s.uexp"]; byte[] source4 = loaded["b.uexp"];
+            byte[] source = loaded["v.uexp"]; byte[] salesSource = loaded["s.uexp"]; byte[] enabledSource = loaded["b.uexp"];
             using (MemoryStream output = new MemoryStream())
             using (BinaryWriter writer = new BinaryWriter(output, Encoding.UTF8, true))
             {
@@ -352,7 +352,7 @@ namespace BelvoTix
                             // A deselected offer keeps its v.uexp bytes at original. A negative
                             // original drops the offer entirely. Only written entries are counted.
                             if (!enabled && entry.original < 0) continue;
-                            byte[] data = enabled ? source4 : source;
+                            byte[] data = enabled ? enabledSource : source;
                             int at = enabled ? entry.offset : entry.original;
                             Range(data, at, 131); entries.Write(data, at, 131); count++;
                         }
@@ -438,8 +438,8 @@ namespace BelvoTix
             string content = Path.Combine(framework, "Content");
             // The pak must lie inside the framework folder and match its digest before anything is
             // compiled.
-            string okPak = Path.Combine(content, "ec.pak"); PathInside(okPak, framework);
-            Require(File.Exists(okPak) && HashFile(okPak) == PakHash,
+            string pak = Path.Combine(content, "ec.pak"); PathInside(pak, framework);
+            Require(File.Exists(pak) && HashFile(pak) == PakHash,
                     "the saved content mount descriptor is missing or changed.");
             Assets assets = Compile(content, selection.Mask, selection.Sales);
             // This checks the cache path itself for linked components before it is created.
@@ -453,7 +453,7 @@ namespace BelvoTix
             {
                 string container = Path.Combine(root, "DRADATO_Economy_P.utoc");
                 IoStore.Write(container, Identity(assets.Profile.container), Packages(assets, selection.Mask));
-                File.Copy(okPak, Path.ChangeExtension(container, ".pak"), true);
+                File.Copy(pak, Path.ChangeExtension(container, ".pak"), true);
                 StringBuilder config = new StringBuilder("schema=1\nmask=" + selection.Mask.ToString(CultureInfo.InvariantCulture) +
                     "\nsales=" + (selection.Sales ? "1" : "0") + "\nbaseline=0.5\ncatalog=" + CatalogHash + "\n");
                 foreach (string extension in new[] { "pak", "utoc", "ucas" })

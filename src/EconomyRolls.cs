@@ -153,9 +153,9 @@ internal static int Refresh(string path,IEnumerable<string> offers)
             // NOCASE matches the case-insensitive Distinct above.
             Run(db,"WITH offers(template_id,quality_level) AS (VALUES "+String.Join(",",rows)+") INSERT INTO vendor_quality_roll_state(vendor_id,template_id,quality_level) SELECT cycle.vendor_id,offers.template_id,offers.quality_level FROM vendor_quality_roll_cycle cycle CROSS JOIN offers WHERE cycle.vendor_id IN ("+Vendors+") AND NOT EXISTS(SELECT 1 FROM vendor_quality_roll_state held WHERE held.vendor_id=cycle.vendor_id AND held.template_id=offers.template_id COLLATE NOCASE AND held.quality_level=offers.quality_level)");
             // The change count is read before COMMIT, while it still refers to the INSERT.
-            int rows2=sqlite3_changes(db);Run(db,"COMMIT");
+            int added=sqlite3_changes(db);Run(db,"COMMIT");
             CheckDatabase(db);
-            return rows2;
+            return added;
         }
         finally{if(db!=IntPtr.Zero)sqlite3_close(db);}
     }

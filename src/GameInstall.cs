@@ -315,11 +315,11 @@ sealed class GameInstall {
     foreach (XmlElement item in executables) {
       // Every declared entry goes through Child, including ones skipped below, so one unsafe path
       // fails the whole config.
-      string relative = Child(Root, Attr(item, "Name", 4096));
+      string path = Child(Root, Attr(item, "Name", 4096));
       string family = item.GetAttribute("TargetDeviceFamily"), architecture = item.GetAttribute("Architecture"), devOnly = item.GetAttribute("IsDevOnly");
       // Every declared entry is recorded before filtering, so the report also lists skipped
       // entries. A field that does not match the token pattern is stored as null.
-      DeclaredExecutables.Add(new { path = Relative(relative), exists = File.Exists(relative), targetDeviceFamily = SafeToken(family, 32), architecture = SafeToken(architecture, 16), id = SafeToken(item.GetAttribute("Id"), 128), alias = SafeToken(item.GetAttribute("Alias"), 128), isDevOnly = SafeToken(devOnly, 8) });
+      DeclaredExecutables.Add(new { path = Relative(path), exists = File.Exists(path), targetDeviceFamily = SafeToken(family, 32), architecture = SafeToken(architecture, 16), id = SafeToken(item.GetAttribute("Id"), 128), alias = SafeToken(item.GetAttribute("Alias"), 128), isDevOnly = SafeToken(devOnly, 8) });
       if (devOnly == "true" || devOnly == "1") continue;
       if (family.Length > 0 && !family.Equals("PC", StringComparison.OrdinalIgnoreCase)) continue;
       if (architecture.Length > 0 && !architecture.Equals("x64", StringComparison.OrdinalIgnoreCase)) continue;
@@ -327,9 +327,9 @@ sealed class GameInstall {
       // flag on a non-PC or non-x64 entry is therefore ignored. A missing family or architecture
       // counts as PC and x64.
       if (devOnly.Length > 0 && devOnly != "false" && devOnly != "0") throw new FormatException("Invalid development executable flag.");
-      if (!Path.GetExtension(relative).Equals(".exe", StringComparison.OrdinalIgnoreCase)) throw new FormatException("Declared launch target is not an executable.");
+      if (!Path.GetExtension(path).Equals(".exe", StringComparison.OrdinalIgnoreCase)) throw new FormatException("Declared launch target is not an executable.");
       // The same path declared twice counts once, so it still gives a unique candidate.
-      if (!candidates.Contains(relative)) { candidates.Add(relative); sources.Add(item); }
+      if (!candidates.Contains(path)) { candidates.Add(path); sources.Add(item); }
     }
     if (candidates.Count != 1) throw new FormatException("A unique declared Dune PC executable is required.");
     // DesktopEntry enables the existence-only launch and deploy routes in Capabilities.
@@ -656,8 +656,8 @@ $records=@(Get-AppxPackage -PackageTypeFilter Main | Select-Object -First 512 | 
       } catch (Exception ex) { if (!NormalError(ex)) throw; item["inspectionIssue"] = ex.GetType().Name; }
       executables.Add(item);
     }
-    var result = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = MaxConfig };
-    return result.Serialize(new {
+    var serializer = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = MaxConfig };
+    return serializer.Serialize(new {
       schemaVersion = 1, store = Store, platform = Platform, steamBuild = SteamBuild,
       packageName = PackageName, packageVersion = PackageVersion, requiresSteam = RequiresSteam,
       usableLayout = Usable, canLaunch = CanLaunch, canInspect = CanInspect, canDeploy = CanDeploy,

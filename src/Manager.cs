@@ -650,10 +650,10 @@ namespace BelvoTix {
                 // Rows 4 and 5 hold the ZIP drop area and the details box. They collapse to zero
                 // height while mod settings are open. The loop above restores their heights once
                 // the editor closes.
-                foreach (int symbolRow in new[] { 4, 5 }) {
-                    Control symbol = modPage.GetControlFromPosition(0, symbolRow);
-                    if (symbol != null) symbol.Visible = modSettings == null;
-                    if (modSettings != null) modPage.RowStyles[symbolRow].Height = 0;
+                foreach (int collapsedRow in new[] { 4, 5 }) {
+                    Control content = modPage.GetControlFromPosition(0, collapsedRow);
+                    if (content != null) content.Visible = modSettings == null;
+                    if (modSettings != null) modPage.RowStyles[collapsedRow].Height = 0;
                 }
                 // The Type column is always hidden here, even after CloseModSettings makes it
                 // visible again.

@@ -1,6 +1,6 @@
 namespace BelvoTix
 {
-    // 한 follower 에 대한 빌드 버전 경고.
+    // A build-version warning for one mod.
     internal sealed class ModBuildWarning
     {
         /// <summary>

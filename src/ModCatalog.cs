@@ -437,9 +437,9 @@ namespace BelvoTix
                     if (!PackageVersion(text, out version)) throw new FormatException("Each 'supportedVersions' entry must be a four-part Microsoft package version.");
                     text = version.ToString();
                 } else {
-                    long ignored;
-                    if (!BuildNumber(text, out ignored)) throw new FormatException("Each 'supportedBuilds' entry must be a positive whole-number string.");
-                    text = ignored.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    long build;
+                    if (!BuildNumber(text, out build)) throw new FormatException("Each 'supportedBuilds' entry must be a positive whole-number string.");
+                    text = build.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
                 if (!result.Contains(text)) result.Add(text);
             }
@@ -464,30 +464,30 @@ namespace BelvoTix
             foreach (object raw in editions) {
                 var edition = raw as System.Collections.Generic.Dictionary<string, object>;
                 if (edition == null) throw new FormatException("Each game.editions entry must be an object.");
-                var result_edition = new ModEdition { Store = Text(edition, "store", "").ToLowerInvariant() };
-                if (!stores.Add(result_edition.Store)) throw new FormatException("Each game.editions store must be unique.");
-                if (result_edition.Store == "steam") {
+                var parsedEdition = new ModEdition { Store = Text(edition, "store", "").ToLowerInvariant() };
+                if (!stores.Add(parsedEdition.Store)) throw new FormatException("Each game.editions store must be unique.");
+                if (parsedEdition.Store == "steam") {
                     KnownFields(edition, "game.editions.steam", "store", "steamAppId", "supportedBuilds", "minBuild", "maxBuild");
                     // The default is "", so EditionDeclarationProblem makes steamAppId mandatory
                     // for the Steam edition.
-                    result_edition.SteamAppId = BuildText(edition, "steamAppId", "");
-                    result_edition.MinBuild = BuildText(edition, "minBuild", "");
-                    result_edition.MaxBuild = BuildText(edition, "maxBuild", "");
-                    result_edition.SupportedBuilds = EditionList(edition, "supportedBuilds", false);
-                } else if (result_edition.Store == "microsoft") {
+                    parsedEdition.SteamAppId = BuildText(edition, "steamAppId", "");
+                    parsedEdition.MinBuild = BuildText(edition, "minBuild", "");
+                    parsedEdition.MaxBuild = BuildText(edition, "maxBuild", "");
+                    parsedEdition.SupportedBuilds = EditionList(edition, "supportedBuilds", false);
+                } else if (parsedEdition.Store == "microsoft") {
                     KnownFields(edition, "game.editions.microsoft", "store", "packageName", "supportedVersions", "minVersion", "maxVersion");
-                    result_edition.PackageName = Text(edition, "packageName", "");
-                    result_edition.MinVersion = PackageVersionText(edition, "minVersion");
-                    result_edition.MaxVersion = PackageVersionText(edition, "maxVersion");
-                    result_edition.SupportedVersions = EditionList(edition, "supportedVersions", true);
-                } else if (result_edition.Store == "manual") {
+                    parsedEdition.PackageName = Text(edition, "packageName", "");
+                    parsedEdition.MinVersion = PackageVersionText(edition, "minVersion");
+                    parsedEdition.MaxVersion = PackageVersionText(edition, "maxVersion");
+                    parsedEdition.SupportedVersions = EditionList(edition, "supportedVersions", true);
+                } else if (parsedEdition.Store == "manual") {
                     KnownFields(edition, "game.editions.manual", "store", "runtimeChecked");
                     // The manual edition is accepted only when runtimeChecked is literally true.
-                    result_edition.RuntimeChecked = Boolean(edition, "runtimeChecked", false);
-                } else throw new FormatException("Unsupported edition store: " + result_edition.Store + ".");
-                string problem = EditionDeclarationProblem(result_edition);
+                    parsedEdition.RuntimeChecked = Boolean(edition, "runtimeChecked", false);
+                } else throw new FormatException("Unsupported edition store: " + parsedEdition.Store + ".");
+                string problem = EditionDeclarationProblem(parsedEdition);
                 if (problem != null) throw new FormatException(problem);
-                result.Editions.Add(result_edition);
+                result.Editions.Add(parsedEdition);
             }
             return result;
         }
@@ -1002,7 +1002,7 @@ namespace BelvoTix
             bool outside = readable
                 && ((minimumDeclared && BuildNumber(game.MinBuild, out long minimum) && actual < minimum)
                     || (maximumDeclared && BuildNumber(game.MaxBuild, out long maximum) && actual > maximum));
-            if (readable && !outside && (!exactDeclared || game.SupportedBuilds.Exists(v => { long ignored; return BuildNumber(v, out ignored) && ignored == actual; }))) return null;
+            if (readable && !outside && (!exactDeclared || game.SupportedBuilds.Exists(v => { long build; return BuildNumber(v, out build) && build == actual; }))) return null;
             return new ModBuildWarning {
                 Code = outside ? "game_version_outside_declared_range" : "game_build_unconfirmed",
                 ModId = mod.Id,
@@ -1024,9 +1024,9 @@ namespace BelvoTix
         {
             if (mod == null || installation == null || !string.IsNullOrEmpty(mod.Error)) return null;
             if (mod.SchemaVersion == 2) {
-                ModEdition ignored;
-                if (EditionProblem(mod.Game, installation, false, out ignored) != null) return null;
-                return EditionWarning(mod, ignored, installation);
+                ModEdition edition;
+                if (EditionProblem(mod.Game, installation, false, out edition) != null) return null;
+                return EditionWarning(mod, edition, installation);
             }
             return GameProblem(mod.Game) != null ? null : BuildWarning(mod, installation.Store == "steam" ? installation.SteamBuild : null);
         }
@@ -1362,5 +1362,5 @@ namespace BelvoTix
             }
             return result;
         }
-    };
+    }
 }

@@ -269,24 +269,24 @@ namespace BelvoTix
         /// </summary>
         static void SplitValue(string rhs, out string value, out string suffix)
         {
-            bool single = false, escape = false;
+            bool quoted = false, escape = false;
             char quote = '\0';
             int comment = rhs.Length;
             for (int i = 0; i < rhs.Length; i++)
             {
                 char ch = rhs[i];
-                if (single)
+                if (quoted)
                 {
                     if (escape)
                         escape = false;
                     else if (ch == '\\')
                         escape = true;
                     else if (ch == quote)
-                        single = false;
+                        quoted = false;
                 }
                 else if (ch == '"' || ch == '\'')
                 {
-                    single = true;
+                    quoted = true;
                     quote = ch;
                 }
                 else if (ch == '#' || ch == ';')

@@ -254,18 +254,18 @@ namespace BelvoTix {
             // "1.0-beta".
             if (p.Length == 0) return 1;
             if (q.Length == 0) return -1;
-            string[] i1 = p.Split('.'), i2 = q.Split('.');
-            for (int i = 0; i < Math.Min(i1.Length, i2.Length); i++) {
-                long l, r; bool ln = long.TryParse(i1[i], out l), rn = long.TryParse(i2[i], out r);
+            string[] leftPieces = p.Split('.'), rightPieces = q.Split('.');
+            for (int i = 0; i < Math.Min(leftPieces.Length, rightPieces.Length); i++) {
+                long l, r; bool ln = long.TryParse(leftPieces[i], out l), rn = long.TryParse(rightPieces[i], out r);
                 // Pre-release pieces compare numerically when both are numbers, with numbers below
                 // text and text compared ordinally. So "rc.2" is less than "rc.10" and "1" is less
                 // than "a".
-                int c = ln && rn ? l.CompareTo(r) : ln == rn ? string.CompareOrdinal(i1[i], i2[i]) : ln ? -1 : 1;
+                int c = ln && rn ? l.CompareTo(r) : ln == rn ? string.CompareOrdinal(leftPieces[i], rightPieces[i]) : ln ? -1 : 1;
                 if (c != 0) return c;
             }
             // When all shared pieces are equal, fewer pieces rank lower, so "rc" is less than
             // "rc.1".
-            return i1.Length.CompareTo(i2.Length);
+            return leftPieces.Length.CompareTo(rightPieces.Length);
         }
 
         internal static bool NexusDownloadUri(Uri uri) {

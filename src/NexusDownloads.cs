@@ -192,9 +192,9 @@ namespace BelvoTix
                     }
                     queued.Clear();
                 }
-                foreach (KeyValuePair<string, bool> queuedFile in candidates.ToArray())
+                foreach (KeyValuePair<string, bool> candidate in candidates.ToArray())
                 {
-                    string path = queuedFile.Key;
+                    string path = candidate.Key;
                     string stamp = Stamp(path);
                     if (stamp == null) { candidates.Remove(path); continue; }
                     string previous;
@@ -223,7 +223,7 @@ namespace BelvoTix
                         {
                             // A browser's empty placeholder under the final name is passed over
                             // until the download fills it; a ZIP picked by hand is not waited for.
-                            if (source.Length == 0 && !queuedFile.Value) continue;
+                            if (source.Length == 0 && !candidate.Value) continue;
                             // A NexusException here ends the call instead of moving on to another
                             // candidate.
                             if (!SupportedLength(source.Length)) throw new NexusException("The downloaded Nexus ZIP is empty or exceeds the supported size.");

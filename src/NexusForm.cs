@@ -311,8 +311,8 @@ namespace BelvoTix
                     g.DrawLine(shade, button.Left, button.Bottom, button.Right, button.Bottom);
                 using (Pen edge = new Pen(Color.FromArgb(255, 244, 186)))
                     g.DrawRectangle(edge, button);
-                using (Font pixel = new Font(style.Font, FontStyle.Bold))
-                    TextRenderer.DrawText(g, "↓  " + text, pixel, button, Color.FromArgb(37, 26, 9),
+                using (Font bold = new Font(style.Font, FontStyle.Bold))
+                    TextRenderer.DrawText(g, "↓  " + text, bold, button, Color.FromArgb(37, 26, 9),
                         TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
             else

@@ -33,11 +33,11 @@ namespace BelvoTix
         {
             if (!File.Exists(path)) return new Profile();
             if (new FileInfo(path).Length > MaxBytes) throw new FormatException("Saved choices are too large.");
-            var s = new JavaScriptSerializer { MaxJsonLength = MaxBytes };
-            var p = s.Deserialize<Profile>(File.ReadAllText(path));
-            Validate(p);
-            if (!ValidWindow(p.window)) p.window = null;
-            return p;
+            var serializer = new JavaScriptSerializer { MaxJsonLength = MaxBytes };
+            var profile = serializer.Deserialize<Profile>(File.ReadAllText(path));
+            Validate(profile);
+            if (!ValidWindow(profile.window)) profile.window = null;
+            return profile;
         }
         static void Validate(Profile value)
         {
