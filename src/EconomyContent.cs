@@ -444,10 +444,9 @@ namespace BelvoTix
             Assets assets = Compile(content, selection.Mask, selection.Sales);
             // This checks the cache path itself for linked components before it is created.
             PathInside(cache, cache); Directory.CreateDirectory(cache);
-            string generatedParent = cache;
             // A fresh GUID folder keeps each attempt's output apart from other attempts in the
             // same cache.
-            string root = Path.Combine(generatedParent, Guid.NewGuid().ToString("N")); PathInside(root, cache); Directory.CreateDirectory(root);
+            string root = Path.Combine(cache, Guid.NewGuid().ToString("N")); PathInside(root, cache); Directory.CreateDirectory(root);
             Candidate candidate = new Candidate { Root = root, CompatibilityNotice = notice };
             try
             {

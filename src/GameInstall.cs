@@ -181,8 +181,8 @@ sealed class GameInstall {
                 File.Exists(LaunchPath) && File.Exists(ShippingPath) && BinPath != null;
     if (CanInspect) {
       try { using (FileStream stream = File.OpenRead(ShippingPath)) using (BinaryReader reader = new BinaryReader(stream)) {
-        // 0x8664 and 0x20b are the AMD64 machine and PE32+ magic values named in the issue text. A
-        // readable executable of any other kind is never deployable.
+        // 0x8664 and 0x20b are the AMD64 machine and PE32+ magic values. A readable executable of
+        // any other kind is never deployable.
         PeHeader header = ReadPeHeader(reader); bool ok = header.Machine == 0x8664 && header.Magic == 0x20b;
         CanDeploy = ok && (Readable(LaunchPath) || (Store == "microsoft" && DesktopEntry && File.Exists(LaunchPath)));
         if (!ok) Issues.Add("Mod deployment requires an AMD64 PE32+ game executable.");
@@ -304,8 +304,7 @@ sealed class GameInstall {
     if (!DuneEvidence) return false;
     if (doc.SelectNodes("/Game/Identity").Count != 1 || doc.SelectNodes("/Game/ExecutableList").Count != 1)
       throw new FormatException("Ambiguous Microsoft package metadata.");
-    XmlElement id = doc.SelectSingleNode("/Game/Identity") as XmlElement;
-    string packageName = Attr(id, "Name", 200), publisher = Attr(id, "Publisher", 2048), version = Attr(id, "Version", 80);
+    string packageName = Attr(identity, "Name", 200), publisher = Attr(identity, "Publisher", 2048), version = Attr(identity, "Version", 80);
     if (!Regex.IsMatch(packageName, @"\A[A-Za-z0-9.-]+\z") || !publisher.StartsWith("CN=", StringComparison.OrdinalIgnoreCase) ||
         !Regex.IsMatch(version, @"\A[0-9]+\.[0-9]+\.[0-9]+\.[0-9]+\z")) throw new FormatException("Invalid Microsoft package identity.");
     PackageName = packageName; PackageVersion = version;
@@ -748,7 +747,7 @@ $records=@(Get-AppxPackage -PackageTypeFilter Main | Select-Object -First 512 | 
           // A name must be longer than ".dll" and end with it. Duplicates are kept once, in
           // first-seen order.
           string imported = name.ToString(); if (!fixedLength || imported.Length <= 4 || imported.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !imported.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
-            throw new FormatException("Invalid import library name."); if (!dlls.Contains(name.ToString())) dlls.Add(name.ToString());
+            throw new FormatException("Invalid import library name."); if (!dlls.Contains(imported)) dlls.Add(imported);
         }
         if (!terminated) throw new FormatException("Import table is not terminated within its limit.");
       }

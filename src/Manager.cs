@@ -2157,8 +2157,7 @@ namespace BelvoTix {
                 }
                 catch (Exception error) { failure = error; }
                 if (failure != null) {
-                    Exception raised = failure;
-                    if (lastSession != null) lastSession.Fail(raised);
+                    if (lastSession != null) lastSession.Fail(failure);
                     if (lastSession != null && launchAttempted) {
                         if (Core.LastLaunchRoute != null) lastSession.launchRoute = Core.LastLaunchRoute;
                         lastSession.gameExitCode = Core.DirectGameExitCode;
@@ -2168,7 +2167,7 @@ namespace BelvoTix {
                     // period before restoring, so files are never put back while the game still
                     // runs.
                     if (started) {
-                        Say(Core.LaunchError(raised) + " Keep the launcher open while the game closes.", true);
+                        Say(Core.LaunchError(failure) + " Keep the launcher open while the game closes.", true);
                         DateTime? quietSince = null;
                         while (quietSince == null || (DateTime.UtcNow - quietSince.Value).TotalSeconds < 5) {
                             await Task.Delay(1500);
@@ -2184,10 +2183,10 @@ namespace BelvoTix {
                         catch (Exception restoreError) {
                             if (lastSession != null) {lastSession.phase = "restoring"; lastSession.Fail(restoreError);}
                             recoveryWarning = "Session recovery needs attention. " + restoreError.Message;
-                            Say(Core.LaunchError(raised) + " Restore needs attention: " + restoreError.Message, true); return;
+                            Say(Core.LaunchError(failure) + " Restore needs attention: " + restoreError.Message, true); return;
                         }
                     }
-                    Say(Core.LaunchError(raised), true);
+                    Say(Core.LaunchError(failure), true);
                 }
             }
             finally {

@@ -602,7 +602,5 @@ namespace BelvoTix
                 if (!committed && File.Exists(temporary)) File.Delete(temporary);
             }
         }
-
-        public ModSettingsDocument() { }
     }
 }

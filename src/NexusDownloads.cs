@@ -168,7 +168,7 @@ namespace BelvoTix
         /// <summary>
         /// From 1 byte up to 4 GiB (4294967296 bytes), inclusive.
         /// </summary>
-        internal static bool SupportedLength(long length) { return length > 0 && length <= 4294967296L; }
+        internal static bool SupportedLength(long length) { return length > 0 && length <= NexusClient.MaxDownload; }
         /// <summary>
         /// Copies the first candidate whose stamp has held still for at least a second into
         /// destination, then returns. destination must not exist, since it is opened with

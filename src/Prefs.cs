@@ -59,7 +59,7 @@ namespace BelvoTix
         }
         internal static bool HasChoice(Profile profile, ModInfo mod, List<ModInfo> discovered)
         {
-            return profile != null && profile.mods.Any(delegate(Choice c) { return (object)Match(profile, c, discovered) == (object)mod; });
+            return profile != null && profile.mods.Any(delegate(Choice c) { return Match(profile, c, discovered) == mod; });
         }
         internal static List<ModInfo> Apply(Profile profile, List<ModInfo> discovered)
         {
